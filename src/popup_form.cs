@@ -28,6 +28,7 @@ namespace gclient
             try
             {
         popup_form newform = new popup_form();
+        newform._parent = _parent;
         newform.Show();
         e.WebBrowser = newform.geckoWebBrowser1;
         newform.TopMost = true;

@@ -225,8 +225,8 @@ namespace gclient.HTTP
                     if (!httpcontext.Request.RawUrl.Contains("map") && !httpcontext.Request.RawUrl.Contains("login") && !httpcontext.Request.RawUrl.Contains("forgot") && !httpcontext.Request.RawUrl.Contains("top"))
                     {
                         buffer = new byte[1];
-                        response.OutputStream.Write(buffer, 0, buffer.Length);
                         response.StatusCode = 200;
+                        response.OutputStream.Write(buffer, 0, buffer.Length);
                 response.Close();
                         return;
                     }
@@ -242,22 +242,22 @@ namespace gclient.HTTP
                     {
                             case "http://plugins/plugins.js":
                                 buffer = _pmanager.generatePluginsJS().plugin_js;
-                        response.OutputStream.Write(buffer, 0, buffer.Length);
                         response.StatusCode = 200;
+                        response.OutputStream.Write(buffer, 0, buffer.Length);
                 response.Close();
                                 return;
                             case "http://plugins/global_params.js":
                                 buffer = _pmanager.generatePluginsJS().script_params;
-                                response.OutputStream.Write(buffer, 0, buffer.Length);
                                 response.StatusCode = 200;
+                                response.OutputStream.Write(buffer, 0, buffer.Length);
                                 response.Close();
                                 return;
                     }
                         if (Plugins.ContainsKey(s1))
                         {
                             _plugin_info _info = (_plugin_info)Plugins[s1];
-                            response.OutputStream.Write(_info._source, 0, _info._source.Length);
                             response.StatusCode = 200;
+                            response.OutputStream.Write(_info._source, 0, _info._source.Length);
                 response.Close();
                             return;
                         }
@@ -272,8 +272,8 @@ namespace gclient.HTTP
                     {
                         buffer = System.IO.File.ReadAllBytes((string)LinkCache[s1]);
                 _cached += buffer.Length;
-                        response.OutputStream.Write(buffer, 0, buffer.Length);
                         response.StatusCode = 200;
+                        response.OutputStream.Write(buffer, 0, buffer.Length);
                 response.Close();
                 return;
             }
