@@ -87,6 +87,12 @@ namespace gclient.Tests
         public readonly StringCollection Sets = Read(AppDomain.CurrentDomain.BaseDirectory, "sets.dll");
         public readonly StringCollection Appset = Read(AppDomain.CurrentDomain.BaseDirectory, "appset.dll");
 
+        static Env()
+        {
+            // An exception in a form's handler fails the test instead of opening a dialog that never closes.
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
+        }
+
         public Env()
         {
             Directory.CreateDirectory(Path.Combine(Dir, "Engine"));
