@@ -9,7 +9,6 @@ namespace gclient
 
     public class debug_form : Form
     {
-        private System.ComponentModel.IContainer components;
         public TreeView treeView1;
 
         public debug_form()
@@ -19,15 +18,6 @@ namespace gclient
         public void UpdateList(TreeNode node)
         {
             treeView1.Nodes.Add(node);
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && (components != null))
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
         }
 
         private void InitializeComponent()
