@@ -118,7 +118,7 @@ namespace gclient.Engine
                                 foreach (string item in list)
                                 {
                                     buf = buf + item + "/";
-                                    if (!Directory.Exists(Application.StartupPath + "/" + buf)) Directory.CreateDirectory(buf);
+                                    if (!Directory.Exists(Application.StartupPath + "/" + buf)) Directory.CreateDirectory(Application.StartupPath + "/" + buf);
                                 }
                             }
                             catch
@@ -216,6 +216,7 @@ namespace gclient.Engine
                     wr.ContentLength = rq.BodyData.Length;
                     Stream body = wr.GetRequestStream();
                     body.Write(rq.BodyData, 0, rq.BodySize);
+                    body.Close();
                 }
 
                 _cache["_sended"] = (int)_cache["_sended"] + request.Length;
@@ -245,6 +246,7 @@ namespace gclient.Engine
                                         }
                                         pos++;
                                     }
+                                    cookies[buf.Substring(prev)] = buf.Substring(prev);
                                 }
                                 break;
                             case "Content-Type":
@@ -318,6 +320,7 @@ namespace gclient.Engine
                                         }
                                         pos++;
                                     }
+                                    cookies[buf.Substring(prev)] = buf.Substring(prev);
                                 }
                                 break;
                             case "Content-Type":
@@ -358,7 +361,7 @@ namespace gclient.Engine
                         string response = body.ReadToEnd();
                         if (nCaching)
                         {
-                            File.AppendAllText(s, response);
+                            File.WriteAllBytes(s, Encoding.GetEncoding(((HttpWebResponse)wp).CharacterSet).GetBytes(response));
                             FileStream fs = new FileStream(s, FileMode.Open);
                             MemoryStream ms = new MemoryStream(Convert.ToInt32(fs.Length));
                             byte[] buffer = new byte[256];
@@ -368,6 +371,8 @@ namespace gclient.Engine
                                 count += readcount;
                                 ms.Write(buffer, 0, readcount);
                             }
+                            if (_cache.ContainsKey(s))
+                                _cache.Remove(s);
                             _cache.Add(s, ms.GetBuffer());
                             ms.Close();
                             fs.Close();
@@ -395,7 +400,7 @@ namespace gclient.Engine
                         string response = body.ReadToEnd();
                         if (nCaching)
                         {
-                            File.AppendAllText(s, response);
+                            File.WriteAllBytes(s, Encoding.GetEncoding("koi8-r").GetBytes(response));
                             FileStream fs = new FileStream(s, FileMode.Open);
                             MemoryStream ms = new MemoryStream(Convert.ToInt32(fs.Length));
                             byte[] buffer = new byte[256];
@@ -405,6 +410,8 @@ namespace gclient.Engine
                                 count += readcount;
                                 ms.Write(buffer, 0, readcount);
                             }
+                            if (_cache.ContainsKey(s))
+                                _cache.Remove(s);
                             _cache.Add(s, ms.GetBuffer());
                             ms.Close();
                             fs.Close();
@@ -453,6 +460,7 @@ namespace gclient.Engine
                                         }
                                         pos++;
                                     }
+                                    cookies[buf.Substring(prev)] = buf.Substring(prev);
                                 }
                                 break;
                             case "Content-Type":

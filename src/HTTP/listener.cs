@@ -69,7 +69,8 @@ namespace gclient.HTTP
             string[] direct = Directory.GetFiles(directory);
             foreach (string val in direct)
             {
-                if (val.Contains(".js") || val.Contains(".xml") || val.Contains(".xsl") || val.Contains("swf") || val.Contains("css"))
+                string file = Path.GetFileName(val);
+                if (file.Contains(".js") || file.Contains(".xml") || file.Contains(".xsl") || file.Contains("swf") || file.Contains("css"))
                 {
                     File.Delete(val);
                 }
@@ -134,18 +135,22 @@ namespace gclient.HTTP
         {
             try
             {
-                FileStream file = new FileStream(Environment.CurrentDirectory+"\\Engine\\sets.dll", FileMode.Open);
+                using (FileStream file = new FileStream(Environment.CurrentDirectory+"\\Engine\\sets.dll", FileMode.Open))
+                {
                 XmlSerializer ser = new XmlSerializer(typeof(StringCollection));
                 sets =(StringCollection)ser.Deserialize(file);
                 file.Close();
+                }
             }
             catch (Exception ex) { MessageBox.Show(ex.Message); }
             try
             {
-                FileStream file = new FileStream(Environment.CurrentDirectory+"\\Engine\\appset.dll", FileMode.Open);
+                using (FileStream file = new FileStream(Environment.CurrentDirectory+"\\Engine\\appset.dll", FileMode.Open))
+                {
                 XmlSerializer ser = new XmlSerializer(typeof(StringCollection));
                 appset = (StringCollection)ser.Deserialize(file);
                 file.Close();
+                }
             }
             catch (Exception ex) { MessageBox.Show(ex.Message); }
             try
@@ -271,7 +276,7 @@ namespace gclient.HTTP
             if (LinkCache.ContainsKey(s1) && File.Exists((string)LinkCache[s1]))
                     {
                         buffer = System.IO.File.ReadAllBytes((string)LinkCache[s1]);
-                _cached += buffer.Length;
+                Interlocked.Add(ref _cached, buffer.Length);
                         response.StatusCode = 200;
                         response.OutputStream.Write(buffer, 0, buffer.Length);
                 response.Close();
@@ -293,6 +298,8 @@ namespace gclient.HTTP
                     }
                     catch (Exception )
                     {
+                        response.StatusCode = 500;
+                        response.Close();
                         return;
                     }
 
@@ -317,9 +324,9 @@ namespace gclient.HTTP
                             request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(httpcontext.Request.RawUrl);
                             request.Method = httpcontext.Request.HttpMethod;
                         }
-                _sended += httpcontext.Request.RawUrl.Length;
+                Interlocked.Add(ref _sended, httpcontext.Request.RawUrl.Length);
                     }
-                    catch { return; }
+                    catch { response.StatusCode = 500; response.Close(); return; }
                     request.AllowAutoRedirect = false;
             request.AutomaticDecompression = DecompressionMethods.None;
                     System.Net.HttpWebResponse prxy_resp=null;
@@ -366,11 +373,14 @@ namespace gclient.HTTP
 
                             System.Net.ServicePointManager.Expect100Continue = false;
                             request.ServicePoint.Expect100Continue = false;
-                        string param = new System.IO.StreamReader(httpcontext.Request.InputStream, System.Text.Encoding.Default).ReadToEnd();
+                        System.IO.MemoryStream param = new System.IO.MemoryStream();
+                        httpcontext.Request.InputStream.CopyTo(param);
 
-                        byte[] requestBytes = System.Text.Encoding.Default.GetBytes(param);
+                        byte[] requestBytes = param.ToArray();
                         request.ContentLength = requestBytes.Length;
-                        request.GetRequestStream().Write(requestBytes, 0, requestBytes.Length);
+                        Stream body = request.GetRequestStream();
+                        body.Write(requestBytes, 0, requestBytes.Length);
+                        body.Close();
                     }
                         //AutoLogin.Вход
                     else
@@ -394,7 +404,9 @@ namespace gclient.HTTP
 
                             byte[] requestBytes = System.Text.Encoding.Default.GetBytes(param);
                             request.ContentLength = requestBytes.Length;
-                            request.GetRequestStream().Write(requestBytes, 0, requestBytes.Length);
+                            Stream body = request.GetRequestStream();
+                            body.Write(requestBytes, 0, requestBytes.Length);
+                            body.Close();
                         }
         prxy_resp = (HttpWebResponse)request.GetResponse();
                         Stream stream = prxy_resp.GetResponseStream();
@@ -407,7 +419,7 @@ namespace gclient.HTTP
                         if (prxy_resp.ContentLength == -1)
                         {
                             data = new System.IO.StreamReader(stream, System.Text.Encoding.GetEncoding(cset)).ReadToEnd();
-                            if (httpcontext.Request.RawUrl.Contains("html") || httpcontext.Request.RawUrl.Contains("cgi") && bool.Parse(appset[9]))
+                            if ((httpcontext.Request.RawUrl.Contains("html") || httpcontext.Request.RawUrl.Contains("cgi")) && bool.Parse(appset[9]))
                             {
                                 data = data.Replace("</HEAD>", "<SCRIPT src='http://plugins/plugins.js' type='text/javascript'></SCRIPT> \n </HEAD>");
                                 data = data.Replace("</head>", "<SCRIPT src='http://plugins/plugins.js' type='text/javascript'></SCRIPT> \n </head>");
@@ -432,11 +444,12 @@ namespace gclient.HTTP
                         
                         #region Файл
                         if (cache)
+                        lock (LinkCache)
                         {
-                            System.IO.FileStream file = new System.IO.FileStream(directory + name, System.IO.FileMode.OpenOrCreate);
+                            System.IO.FileStream file = new System.IO.FileStream(directory + name, System.IO.FileMode.Create);
                             file.Write(buffer, 0, buffer.Length);
                             file.Close();
-                            LinkCache.Add(cacheKey, directory+name);
+                            LinkCache[cacheKey] = directory+name;
                         }
                         #endregion Конец записи в КЭШ
                         response.StatusCode = (int)prxy_resp.StatusCode;
@@ -461,7 +474,7 @@ namespace gclient.HTTP
                         prxy_resp.Close();
                         if (buffer != null)
                         {
-                            _loaded += buffer.Length;
+                            Interlocked.Add(ref _loaded, buffer.Length);
                             response.OutputStream.Write(buffer, 0, buffer.Length);
                             
                         }
@@ -494,6 +507,10 @@ namespace gclient.HTTP
 
                     catch (Exception)
                     {
+                        if (prxy_resp != null)
+                            prxy_resp.Close();
+                        response.StatusCode = 500;
+                        response.Close();
                         return;
                     }
             }

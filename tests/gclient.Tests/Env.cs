@@ -163,6 +163,7 @@ namespace gclient.Tests
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Proxy = new WebProxy("127.0.0.1", Port);
             request.KeepAlive = false;
+            request.Timeout = 10000;
             if (post != null)
             {
                 request.Method = "POST";

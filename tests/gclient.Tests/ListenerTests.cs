@@ -24,6 +24,11 @@ namespace gclient.Tests
                 Assert.Equal(HttpStatusCode.NotFound, env.Get("http://www.dozory.ru/cgi-bin/none.cgi").StatusCode);
                 Env.Text(env.Get("http://www.dozory.ru/cgi-bin/main.cgi", "a=1&b=2"));
                 Assert.Equal(1, env.Upstream.Count("POST http://www.dozory.ru/cgi-bin/main.cgi a=1&b=2"));
+                // A request that names no whole address is refused, not left waiting.
+                HttpWebRequest direct = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + env.Port + "/");
+                direct.Timeout = 10000;
+                WebException refused = Assert.Throws<WebException>(() => direct.GetResponse());
+                Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)refused.Response).StatusCode);
             }
         }
 
@@ -45,6 +50,12 @@ namespace gclient.Tests
                 Assert.Equal(6, listener.Cached);
                 string file = Path.Combine(env.Dir, "Cache", "www.dozory.ru", "img", "a.png");
                 Assert.Equal("PNG", File.ReadAllText(file));
+                // Where the cache folder can't be made, or the file can't be written, the browser is refused, not left waiting.
+                env.Upstream.Pages["http://www.dozory.ru/img/b.png/c.png"] = "C";
+                env.Upstream.Pages["http://www.dozory.ru/img/b.png"] = "B";
+                Assert.Equal("C", Env.Text(env.Get("http://www.dozory.ru/img/b.png/c.png")));
+                foreach (string url in new[] { png + "/c.png", "http://www.dozory.ru/img/b.png" })
+                    Assert.Equal(HttpStatusCode.InternalServerError, env.Get(url).StatusCode);
 
                 int port = Env.FreePort();
                 Listener again = env.StartListener(port);
