@@ -30,11 +30,11 @@ namespace gclient
         {
             try
             {
-                FileStream file = new FileStream(Environment.CurrentDirectory + "\\Engine\\" + name, FileMode.Open);
-                XmlSerializer ser = new XmlSerializer(typeof(StringCollection));
-                StringCollection result = (StringCollection)ser.Deserialize(file);
-                file.Close();
-                return result;
+                using (FileStream file = new FileStream(Environment.CurrentDirectory + "\\Engine\\" + name, FileMode.Open))
+                {
+                    XmlSerializer ser = new XmlSerializer(typeof(StringCollection));
+                    return (StringCollection)ser.Deserialize(file);
+                }
             }
             catch (Exception ex) { MessageBox.Show(ex.Message); }
             return new StringCollection();
