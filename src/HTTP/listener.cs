@@ -163,7 +163,7 @@ namespace gclient.HTTP
             catch (PlatformNotSupportedException)
             {
                 MessageBox.Show("Ваша операционная система не поддерживается. Кэширование будет работать только в пределах сессии.", "Ошибка");
-                sets[1] = false.ToString();
+                sets[my_set.caching_enable] = false.ToString();
                 try
                 {
                     FileStream file = new FileStream(Environment.CurrentDirectory + "\\Engine\\sets.dll", FileMode.Create);
@@ -225,7 +225,7 @@ namespace gclient.HTTP
                     try
                     {
                 Match m1 = r_tst.Match(httpcontext.Request.RawUrl);
-                if (bool.Parse(sets[6]))
+                if (bool.Parse(sets[my_set.non_image]))
                 if (httpcontext.Request.RawUrl.Contains("png") || httpcontext.Request.RawUrl.Contains("jpg"))
                     if (!httpcontext.Request.RawUrl.Contains("map") && !httpcontext.Request.RawUrl.Contains("login") && !httpcontext.Request.RawUrl.Contains("forgot") && !httpcontext.Request.RawUrl.Contains("top"))
                     {
@@ -309,12 +309,12 @@ namespace gclient.HTTP
                     System.Net.HttpWebRequest request=null;
                     try
                     {
-                        if (httpcontext.Request.RawUrl.EndsWith("/cgi-bin/login.cgi") && bool.Parse(sets[22]))
+                        if (httpcontext.Request.RawUrl.EndsWith("/cgi-bin/login.cgi") && bool.Parse(sets[my_set.use_autologin]))
                         {
-                            request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(sets[23]);
+                            request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(sets[my_set.login_point]);
                             request.Method = "AUTOLOGIN";
                         }
-                else if (httpcontext.Request.RawUrl.StartsWith("http://forum.dozory.ru/bbs/login.php") && bool.Parse(sets[22]))
+                else if (httpcontext.Request.RawUrl.StartsWith("http://forum.dozory.ru/bbs/login.php") && bool.Parse(sets[my_set.use_autologin]))
                         {
                             request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(httpcontext.Request.RawUrl);
                             request.Method = "AUTOLOGIN";
@@ -354,16 +354,16 @@ namespace gclient.HTTP
                         request.Headers.Add("Accept-Language", "ru,en-us;q=0.7,en;q=0.3");
                         request.Headers.Add("Accept-Charset", "windows-1251,utf-8;q=0.7,*;q=0.7");
 
-                        if (bool.Parse(sets[2]))
+                        if (bool.Parse(sets[my_set.gzip]))
                         {
                             request.AutomaticDecompression = DecompressionMethods.GZip; 
                         }
 
-                        if (bool.Parse(sets[4]))
+                        if (bool.Parse(sets[my_set.use_proxy]))
                         {
-                            nproxy = new WebProxy(sets[8], int.Parse(sets[9]));
-                            if (sets[10].Length != 0 && sets[11].Length != 0)
-                            nproxy.Credentials = new NetworkCredential(sets[10], sets[11]);
+                            nproxy = new WebProxy(sets[my_set.proxy_adress], int.Parse(sets[my_set.proxy_port]));
+                            if (sets[my_set.proxy_login].Length != 0 && sets[my_set.proxy_password].Length != 0)
+                            nproxy.Credentials = new NetworkCredential(sets[my_set.proxy_login], sets[my_set.proxy_password]);
                             request.Proxy = nproxy;
                         }
 
@@ -394,12 +394,12 @@ namespace gclient.HTTP
                             string param = "";
                             try
                             {
-                    param = "login=" + Crypt.Decrypt(persons.List[int.Parse(sets[24])].Login, Crypt.GetSid()) + "&passwd=" + Crypt.Decrypt(persons.List[int.Parse(sets[24])].Password, Crypt.GetSid()) + "&x=0&y=0&rm=login";
+                    param = "login=" + Crypt.Decrypt(persons.List[int.Parse(sets[my_set.mult_n])].Login, Crypt.GetSid()) + "&passwd=" + Crypt.Decrypt(persons.List[int.Parse(sets[my_set.mult_n])].Password, Crypt.GetSid()) + "&x=0&y=0&rm=login";
                             }
                             catch (Exception) {
                                 FileStream file = new FileStream(Environment.CurrentDirectory + "\\Engine\\persons.dll", FileMode.Create);
                                 file.Close();
-                                if (!bool.Parse(appset[7]))
+                                if (!bool.Parse(appset[my_set.first]))
                     MessageBox.Show("Система безопасности обнаружила, что Клиент был скопирован. Во избежании потери доступа к персонажу информация авто-логина удалена.", "Внимание"); }
 
                             byte[] requestBytes = System.Text.Encoding.Default.GetBytes(param);
@@ -419,7 +419,7 @@ namespace gclient.HTTP
                         if (prxy_resp.ContentLength == -1)
                         {
                             data = new System.IO.StreamReader(stream, System.Text.Encoding.GetEncoding(cset)).ReadToEnd();
-                            if ((httpcontext.Request.RawUrl.Contains("html") || httpcontext.Request.RawUrl.Contains("cgi")) && bool.Parse(appset[9]))
+                            if ((httpcontext.Request.RawUrl.Contains("html") || httpcontext.Request.RawUrl.Contains("cgi")) && bool.Parse(appset[my_set.use_plugin]))
                             {
                                 data = data.Replace("</HEAD>", "<SCRIPT src='http://plugins/plugins.js' type='text/javascript'></SCRIPT> \n </HEAD>");
                                 data = data.Replace("</head>", "<SCRIPT src='http://plugins/plugins.js' type='text/javascript'></SCRIPT> \n </head>");
@@ -460,7 +460,7 @@ namespace gclient.HTTP
                         TreeNode node = new TreeNode();
                         node.Text = httpcontext.Request.RawUrl;
                         node.Nodes.Add(data);
-                        if (bool.Parse(sets[5]))
+                        if (bool.Parse(sets[my_set.debug]))
                             _main.mdebug.Invoke(new UpdateList(_main.mdebug.UpdateList),node);
                         for (int i1 = 0; i1 < prxy_resp.Headers.Count; i1++)
                         {
