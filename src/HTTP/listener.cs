@@ -430,14 +430,11 @@ namespace gclient.HTTP
                         {
                             System.IO.MemoryStream MemStream = new System.IO.MemoryStream(Convert.ToInt32(prxy_resp.ContentLength));
                             byte[] readbuffer = new byte[256];
-                            int offset = 0;
                             int bytesRead;
                             while ((bytesRead = stream.Read(readbuffer, 0, readbuffer.Length)) > 0)
                             {
-                                offset = offset + bytesRead;
                                 MemStream.Write(readbuffer, 0, bytesRead);
                             }
-                            buffer = new byte[MemStream.Length];
                             buffer = MemStream.ToArray();
                             MemStream.Close();
                         }
