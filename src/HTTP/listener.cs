@@ -21,9 +21,9 @@ namespace gclient.HTTP
         public static Hashtable LinkCache;
         public static SortedList Plugins;
 
-        public static Regex r_tst = new Regex(@".*(jpg|gif|png|js|css|xml|swf)");
+        public static Regex r_cacheable = new Regex(@".*(jpg|gif|png|js|css|xml|swf)");
         private WebProxy nproxy;
-        private string _params;
+        private string _host;
 
         private HttpListener listener;
         private int work_port;
@@ -111,7 +111,7 @@ namespace gclient.HTTP
         public Listener(string host, PluginManager _plugins, int _work_port, string rootCacheDir)
         {
             _rootCacheDir = rootCacheDir;
-            _params = host;
+            _host = host;
 
             LinkCache = new Hashtable();
             getLinkCache(_rootCacheDir, LinkCache);
@@ -156,7 +156,7 @@ namespace gclient.HTTP
             try
             {
                 listener = new HttpListener();
-                listener.Prefixes.Add(_params + ":" + work_port + "/");
+                listener.Prefixes.Add(_host + ":" + work_port + "/");
                 listener.Start();
                 listener.BeginGetContext(new AsyncCallback(ListenerCallback), listener);
             }
@@ -224,7 +224,7 @@ namespace gclient.HTTP
                     #region Фильтрация
                     try
                     {
-                Match m1 = r_tst.Match(httpcontext.Request.RawUrl);
+                Match match = r_cacheable.Match(httpcontext.Request.RawUrl);
                 if (bool.Parse(sets[my_set.non_image]))
                 if (httpcontext.Request.RawUrl.Contains("png") || httpcontext.Request.RawUrl.Contains("jpg"))
                     if (!httpcontext.Request.RawUrl.Contains("map") && !httpcontext.Request.RawUrl.Contains("login") && !httpcontext.Request.RawUrl.Contains("forgot") && !httpcontext.Request.RawUrl.Contains("top"))
@@ -235,15 +235,15 @@ namespace gclient.HTTP
                 response.Close();
                         return;
                     }
-        if (m1.Value != "" &&!httpcontext.Request.RawUrl.Contains("cgi-bin"))
+        if (match.Value != "" &&!httpcontext.Request.RawUrl.Contains("cgi-bin"))
         {
                     cache = true;
-                    string s1 = httpcontext.Request.RawUrl;
-                    if (s1.Contains("?"))
-                    s1=s1.Substring(0, s1.IndexOf("?"));
-                    if (s1.Contains("http://plugins"))
+                    string url = httpcontext.Request.RawUrl;
+                    if (url.Contains("?"))
+                    url=url.Substring(0, url.IndexOf("?"));
+                    if (url.Contains("http://plugins"))
                     {
-                        switch (s1)
+                        switch (url)
                     {
                             case "http://plugins/plugins.js":
                                 buffer = _pmanager.generatePluginsJS().plugin_js;
@@ -258,9 +258,9 @@ namespace gclient.HTTP
                                 response.Close();
                                 return;
                     }
-                        if (Plugins.ContainsKey(s1))
+                        if (Plugins.ContainsKey(url))
                         {
-                            _plugin_info _info = (_plugin_info)Plugins[s1];
+                            _plugin_info _info = (_plugin_info)Plugins[url];
                             response.StatusCode = 200;
                             response.OutputStream.Write(_info._source, 0, _info._source.Length);
                 response.Close();
@@ -273,9 +273,9 @@ namespace gclient.HTTP
                 return;
             }
                     }
-            if (LinkCache.ContainsKey(s1) && File.Exists((string)LinkCache[s1]))
+            if (LinkCache.ContainsKey(url) && File.Exists((string)LinkCache[url]))
                     {
-                        buffer = System.IO.File.ReadAllBytes((string)LinkCache[s1]);
+                        buffer = System.IO.File.ReadAllBytes((string)LinkCache[url]);
                 Interlocked.Add(ref _cached, buffer.Length);
                         response.StatusCode = 200;
                         response.OutputStream.Write(buffer, 0, buffer.Length);
@@ -283,10 +283,10 @@ namespace gclient.HTTP
                 return;
             }
                    
-            cacheKey = s1;
-            string d = s1.Substring(0, s1.Length - httpcontext.Request.Url.AbsolutePath.Length);
-            d = d.Replace(@"http://", _rootCacheDir + @"//");
-            directory = d + httpcontext.Request.Url.AbsolutePath;
+            cacheKey = url;
+            string hostDir = url.Substring(0, url.Length - httpcontext.Request.Url.AbsolutePath.Length);
+            hostDir = hostDir.Replace(@"http://", _rootCacheDir + @"//");
+            directory = hostDir + httpcontext.Request.Url.AbsolutePath;
                     int index = directory.LastIndexOf(@"/");
             name = directory.Substring(index + 1);
                     directory = directory.Substring(0, index)+@"/";
