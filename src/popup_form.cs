@@ -56,7 +56,7 @@ namespace gclient
         }
         private void geckoWebBrowser1_DomKeyDown(object sender, GeckoDomKeyEventArgs e)
         {
-            if (e.KeyCode == 116) //F5
+            if (e.KeyCode == (uint)Keys.F5)
             {
                 geckoWebBrowser1.Reload();
             }
