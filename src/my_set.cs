@@ -34,8 +34,6 @@ namespace gclient {
         /// </summary>
         private my_set() {
         }
-        ~my_set() {
-        }
         /// <summary>
         /// A second group starts again at 0, so maximize has the same value as cach_cleaner and
         /// phys_1. Each constant only means something for the array of its own group.
