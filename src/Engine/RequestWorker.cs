@@ -220,20 +220,20 @@ namespace gclient.Engine
                 }
 
                 _cache["_sended"] = (int)_cache["_sended"] + request.Length;
-                WebResponse wp = wr.GetResponse();
+                HttpWebResponse wp = (HttpWebResponse)wr.GetResponse();
                 Stream resp = wp.GetResponseStream();
 
-                if (((HttpWebResponse)wp).StatusCode == HttpStatusCode.Found || ((HttpWebResponse)wp).StatusCode == HttpStatusCode.Moved || ((HttpWebResponse)wp).StatusCode == HttpStatusCode.MovedPermanently)
+                if (wp.StatusCode == HttpStatusCode.Found || wp.StatusCode == HttpStatusCode.Moved || wp.StatusCode == HttpStatusCode.MovedPermanently)
                 {
                     Hashtable cookies = new Hashtable();
-                    for (int j = 0; j < ((HttpWebResponse)wp).Headers.Count; j++)
+                    for (int j = 0; j < wp.Headers.Count; j++)
                     {
-                        switch (((HttpWebResponse)wp).Headers.Keys[j])
+                        switch (wp.Headers.Keys[j])
                         {
                             case "Set-Cookie":
                                 {
 
-                                    string buf = ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString();
+                                    string buf = wp.Headers[j];
                                     int prev = 0, pos = 0;
 
                                     while (pos < buf.Length)
@@ -251,28 +251,28 @@ namespace gclient.Engine
                                 break;
                             case "Content-Type":
                                 {
-                                    rp.Headers.Add("Content-Type", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Content-Type", wp.Headers[j]);
                                 }
                                 break;
                             case "Cache-control":
                                 {
-                                    rp.Headers.Add("Cache-control", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Cache-control", wp.Headers[j]);
                                 }
                                 break;
                             case "Expires":
                                 {
-                                    rp.Headers.Add("Expires", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Expires", wp.Headers[j]);
                                 }
                                 break;
                             case "Pragma":
                                 {
-                                    rp.Headers.Add("Pragma", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Pragma", wp.Headers[j]);
                                 }
                                 break;
                             /* поиск редиректов */
                             case "Location":
                                 {
-                                    rp.Headers.Add("Location", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Location", wp.Headers[j]);
                                 }
                                 break;
                         }
@@ -280,10 +280,10 @@ namespace gclient.Engine
 
                     if (cookies.Count > 0)
                         rp.Headers.Add("Set-Cookie", cookies);
-                    rp.status = (int)(((HttpWebResponse)wp).StatusCode);
-                    if (((HttpWebResponse)wp).CharacterSet != null)
+                    rp.status = (int)wp.StatusCode;
+                    if (wp.CharacterSet != null)
                     {
-                        rp.BodyData = Encoding.GetEncoding(((HttpWebResponse)wp).CharacterSet).GetBytes(new StreamReader(resp, Encoding.GetEncoding(((HttpWebResponse)wp).CharacterSet)).ReadToEnd());
+                        rp.BodyData = Encoding.GetEncoding(wp.CharacterSet).GetBytes(new StreamReader(resp, Encoding.GetEncoding(wp.CharacterSet)).ReadToEnd());
                     }
                     else
                     {
@@ -292,22 +292,22 @@ namespace gclient.Engine
 
                     _cache["_loaded"] = (int)_cache["_loaded"] + rp.BodyData.Length;
 
-                    ((HttpWebResponse)wp).Close();
+                    wp.Close();
                     return true;
                 }
-                else if (((HttpWebResponse)wp).ContentLength == -1)
+                else if (wp.ContentLength == -1)
                 {
                     // image length is -1, can't allocate MemoryStream 
                     StreamReader body;
                     Hashtable cookies = new Hashtable();
-                    for (int j = 0; j < ((HttpWebResponse)wp).Headers.Count; j++)
+                    for (int j = 0; j < wp.Headers.Count; j++)
                     {
-                        switch (((HttpWebResponse)wp).Headers.Keys[j])
+                        switch (wp.Headers.Keys[j])
                         {
                             case "Set-Cookie":
                                 {
 
-                                    string buf = ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString();
+                                    string buf = wp.Headers[j];
                                     int prev = 0, pos = 0;
 
                                     while (pos < buf.Length)
@@ -325,28 +325,28 @@ namespace gclient.Engine
                                 break;
                             case "Content-Type":
                                 {
-                                    rp.Headers.Add("Content-Type", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Content-Type", wp.Headers[j]);
                                 }
                                 break;
                             case "Cache-control":
                                 {
-                                    rp.Headers.Add("Cache-control", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Cache-control", wp.Headers[j]);
                                 }
                                 break;
                             case "Expires":
                                 {
-                                    rp.Headers.Add("Expires", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Expires", wp.Headers[j]);
                                 }
                                 break;
                             case "Pragma":
                                 {
-                                    rp.Headers.Add("Pragma", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Pragma", wp.Headers[j]);
                                 }
                                 break;
                             /* поиск редиректов */
                             case "Location":
                                 {
-                                    rp.Headers.Add("Location", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Location", wp.Headers[j]);
                                 }
                                 break;
                         }
@@ -354,14 +354,14 @@ namespace gclient.Engine
 
                     if (cookies.Count > 0)
                         rp.Headers.Add("Set-Cookie", cookies);
-                    rp.status = (int)(((HttpWebResponse)wp).StatusCode);
+                    rp.status = (int)wp.StatusCode;
                     try
                     {
-                        body = new StreamReader(resp, Encoding.GetEncoding(((HttpWebResponse)wp).CharacterSet));
+                        body = new StreamReader(resp, Encoding.GetEncoding(wp.CharacterSet));
                         string response = body.ReadToEnd();
                         if (nCaching)
                         {
-                            File.WriteAllBytes(s, Encoding.GetEncoding(((HttpWebResponse)wp).CharacterSet).GetBytes(response));
+                            File.WriteAllBytes(s, Encoding.GetEncoding(wp.CharacterSet).GetBytes(response));
                             FileStream fs = new FileStream(s, FileMode.Open);
                             MemoryStream ms = new MemoryStream(Convert.ToInt32(fs.Length));
                             byte[] buffer = new byte[256];
@@ -389,7 +389,7 @@ namespace gclient.Engine
                             response = response.Replace("</head>", "<SCRIPT src='http://st.ralvifen.ru/js/plugins.js' type='text/javascript'></SCRIPT> \n </head>");
                         }
 
-                        rp.BodyData = Encoding.GetEncoding(((HttpWebResponse)wp).CharacterSet).GetBytes(response);
+                        rp.BodyData = Encoding.GetEncoding(wp.CharacterSet).GetBytes(response);
                         _cache["_loaded"] = (int)_cache["_loaded"] + rp.BodyData.Length;
                         wp.Close();
 
@@ -440,14 +440,14 @@ namespace gclient.Engine
                     MemoryStream ms = new MemoryStream(Convert.ToInt32(wp.ContentLength));
 
                     Hashtable cookies = new Hashtable();
-                    for (int j = 0; j < ((HttpWebResponse)wp).Headers.Count; j++)
+                    for (int j = 0; j < wp.Headers.Count; j++)
                     {
-                        switch (((HttpWebResponse)wp).Headers.Keys[j])
+                        switch (wp.Headers.Keys[j])
                         {
                             case "Set-Cookie":
                                 {
 
-                                    string buf = ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString();
+                                    string buf = wp.Headers[j];
                                     int prev = 0, pos = 0;
 
                                     while (pos < buf.Length)
@@ -465,28 +465,28 @@ namespace gclient.Engine
                                 break;
                             case "Content-Type":
                                 {
-                                    rp.Headers.Add("Content-Type", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Content-Type", wp.Headers[j]);
                                 }
                                 break;
                             case "Cache-control":
                                 {
-                                    rp.Headers.Add("Cache-control", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Cache-control", wp.Headers[j]);
                                 }
                                 break;
                             case "Expires":
                                 {
-                                    rp.Headers.Add("Expires", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Expires", wp.Headers[j]);
                                 }
                                 break;
                             case "Pragma":
                                 {
-                                    rp.Headers.Add("Pragma", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Pragma", wp.Headers[j]);
                                 }
                                 break;
                             /* поиск редиректов */
                             case "Location":
                                 {
-                                    rp.Headers.Add("Location", ((NameValueCollection)((HttpWebResponse)wp).Headers)[j].ToString());
+                                    rp.Headers.Add("Location", wp.Headers[j]);
                                 }
                                 break;
                         }
@@ -516,7 +516,7 @@ namespace gclient.Engine
                             ms.Write(buffer, 0, readcount);
                         }
 
-                        rp.status = (int)(((HttpWebResponse)wp).StatusCode);
+                        rp.status = (int)wp.StatusCode;
                         rp.BodyData = ms.GetBuffer();
                         if (nCaching)
                         {
@@ -540,7 +540,7 @@ namespace gclient.Engine
                             ms.Write(buffer, 0, readcount);
                         }
 
-                        rp.status = (int)(((HttpWebResponse)wp).StatusCode);
+                        rp.status = (int)wp.StatusCode;
                         rp.BodyData = ms.GetBuffer();
                         if (nCaching)
                         {
