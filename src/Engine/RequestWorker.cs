@@ -113,7 +113,7 @@ namespace gclient.Engine
                             try
                             {
                                 string path = tmp.Substring(1, tmp.LastIndexOf("\\") - 1);
-                                string[] list = path.Split(Convert.ToChar("\\"));
+                                string[] list = path.Split('\\');
                                 string buf = "";
                                 foreach (string item in list)
                                 {
@@ -365,10 +365,9 @@ namespace gclient.Engine
                             FileStream fs = new FileStream(s, FileMode.Open);
                             MemoryStream ms = new MemoryStream(Convert.ToInt32(fs.Length));
                             byte[] buffer = new byte[256];
-                            int count = 0, readcount;
+                            int readcount;
                             while ((readcount = fs.Read(buffer, 0, buffer.Length)) > 0)
                             {
-                                count += readcount;
                                 ms.Write(buffer, 0, readcount);
                             }
                             if (_cache.ContainsKey(s))
@@ -404,10 +403,9 @@ namespace gclient.Engine
                             FileStream fs = new FileStream(s, FileMode.Open);
                             MemoryStream ms = new MemoryStream(Convert.ToInt32(fs.Length));
                             byte[] buffer = new byte[256];
-                            int count = 0, readcount;
+                            int readcount;
                             while ((readcount = fs.Read(buffer, 0, buffer.Length)) > 0)
                             {
-                                count += readcount;
                                 ms.Write(buffer, 0, readcount);
                             }
                             if (_cache.ContainsKey(s))
@@ -508,11 +506,10 @@ namespace gclient.Engine
                         }
 
                         byte[] buffer = new byte[512];
-                        int count = 0, readcount;
+                        int readcount;
 
                         while ((readcount = resp.Read(buffer, 0, buffer.Length)) > 0)
                         {
-                            count += readcount;
                             ms.Write(buffer, 0, readcount);
                         }
 
@@ -532,11 +529,10 @@ namespace gclient.Engine
                     else
                     {
                         byte[] buffer = new byte[512];
-                        int count = 0, readcount;
+                        int readcount;
 
                         while ((readcount = resp.Read(buffer, 0, buffer.Length)) > 0)
                         {
-                            count += readcount;
                             ms.Write(buffer, 0, readcount);
                         }
 
